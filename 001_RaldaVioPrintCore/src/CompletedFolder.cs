@@ -430,7 +430,6 @@ public static class CompletedFolder
                     using var dialog = new System.Windows.Forms.FolderBrowserDialog
                     {
                         Description = "Escolha a pasta de entrada do MiniRip (ela guarda a pasta Concluídos)",
-                        UseDescriptionForTitle = true
                     };
                     if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                         selected = dialog.SelectedPath;

@@ -537,4 +537,10 @@ public static class DriverSettings
             divergences = divergences.Select(item => new { field = item.Field, job = item.Job, driver = item.Driver, message = item.Message }).ToArray(),
         };
     }
+
+    /// <summary>dmColor values: DMCOLOR_MONOCHROME and DMCOLOR_COLOR.</summary>
+    public enum Color : short { Mono = 1, Color = 2 }
+
+    /// <summary>dmDuplex values: DMDUP_SIMPLEX, DMDUP_VERTICAL (long edge) and DMDUP_HORIZONTAL (short edge).</summary>
+    public enum Duplex : short { Simplex = 1, Long = 2, Short = 3 }
 }

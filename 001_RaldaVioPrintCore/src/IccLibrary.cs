@@ -171,7 +171,7 @@ public static class JobsPurge
     {
         // A blank or relative root is rejected before GetFullPath could resolve it against the
         // current directory.
-        if (string.IsNullOrWhiteSpace(root) || !Path.IsPathFullyQualified(root)) return false;
+        if (string.IsNullOrWhiteSpace(root) || !Path.IsPathRooted(root)) return false;
         var normalized = Path.GetFullPath(root)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         if (!string.Equals(Path.GetFileName(normalized), "jobs", StringComparison.OrdinalIgnoreCase))

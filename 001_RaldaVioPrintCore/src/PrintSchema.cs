@@ -100,18 +100,18 @@ public static class PrintSchema
     private static string? ReadXmlCore(string printer)
     {
         // The provider must have both a zero HRESULT and a nonzero handle before it is used.
-        if (PTOpenProvider(printer, 1, out var provider) != 0 || provider == nint.Zero) return null;
+        if (PTOpenProvider(printer, 1, out var provider) != 0 || provider == 0) return null;
         try
         {
             // A zero handle makes the stream allocate its own memory, and deleteOnRelease frees it
             // when the stream is released in the finally below.
-            if (CreateStreamOnHGlobal(nint.Zero, true, out var stream) != 0) return null;
+            if (CreateStreamOnHGlobal(0, true, out var stream) != 0) return null;
             try
             {
                 var hr = PTGetPrintCapabilities(provider, null, stream, out var errorMessage);
                 // The error text is freed whenever the provider returns one, before the HRESULT is
                 // checked, so failures do not leak it.
-                if (errorMessage != nint.Zero) PTReleaseMemory(errorMessage);
+                if (errorMessage != 0) PTReleaseMemory(errorMessage);
                 if (hr != 0) return null;
                 stream.Stat(out var stat, 1);
                 var size = (long)stat.cbSize;
@@ -119,9 +119,9 @@ public static class PrintSchema
                 if (size <= 0 || size > 12_000_000) return null;
                 // Writing leaves the position past the data, so it is moved back before the single
                 // read of size bytes.
-                stream.Seek(0, 0, nint.Zero);
+                stream.Seek(0, 0, (nint)0);
                 var bytes = new byte[size];
-                stream.Read(bytes, bytes.Length, nint.Zero);
+                stream.Read(bytes, bytes.Length, (nint)0);
                 // A leading byte-order mark is stripped so the XML reader starts at the
                 // declaration.
                 return Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');

@@ -292,8 +292,8 @@ namespace RaldaVio.AudioCore
                 // after this method returns.
                 using var process = Process.Start(startInfo)
                                      ?? throw new TtsUnavailableException("Não foi possível iniciar o servidor de voz.");
-                var deadline = Environment.TickCount64 + options.StartupTimeoutMs;
-                while (Environment.TickCount64 < deadline)
+                var deadline = Environment.TickCount + options.StartupTimeoutMs;
+                while (Environment.TickCount < deadline)
                 {
                     // Stops waiting as soon as the engine dies instead of polling until the
                     // deadline.

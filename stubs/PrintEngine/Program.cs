@@ -1,0 +1,98 @@
+/*
+ * STAND-IN for the Windows print engine, the printer drivers and the spooler, which cannot run here.
+ * It answers one JSON request on standard input with one JSON reply on standard output, as
+ * PrintActions.RunEngine expects, and keeps everything in files under RALDAVIO_PRINT_ENGINE_DATA
+ * (default: engine-data beside it): printers.json (name, resolutions), printers/NAME.devmode (the
+ * driver's DEVMODEW bytes, a plain A4 one made on first use) and spool/NAME/ID.json (a printed job
+ * with its file copy). Nothing is sent to a device.
+ */
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+static class Program
+{
+    static string Data => Environment.GetEnvironmentVariable("RALDAVIO_PRINT_ENGINE_DATA") ?? Path.Combine(AppContext.BaseDirectory, "engine-data");
+
+    static int Main()
+    {
+        JsonObject reply;
+        try { reply = Handle(JsonNode.Parse(Console.In.ReadToEnd())!.AsObject()); }
+        catch (Exception ex) { reply = new JsonObject { ["ok"] = false, ["code"] = "ENGINE_ERROR", ["message"] = ex.Message }; }
+        Console.Out.Write(reply.ToJsonString());
+        return 0;
+    }
+
+    static string Safe(string printer) => Convert.ToBase64String(Encoding.UTF8.GetBytes(printer.ToLowerInvariant())).Replace('/', '_');
+
+    static JsonArray Printers()
+    {
+        var file = Path.Combine(Data, "printers.json");
+        if (!File.Exists(file))
+        {
+            Directory.CreateDirectory(Data);
+            File.WriteAllText(file, """[{"name":"RaldaVio Laser","resolutions":[[300,300],[600,600],[1200,1200]]},{"name":"POS-80 Termica","resolutions":[[203,203]]}]""");
+        }
+        return JsonNode.Parse(File.ReadAllText(file))!.AsArray();
+    }
+
+    static JsonNode? Find(string? printer) =>
+        Printers().FirstOrDefault(item => string.Equals((string?)item!["name"], printer, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The driver's current DEVMODEW: 220 public bytes, A4 portrait at 600 dpi in colour, simplex.</summary>
+    static byte[] Devmode(string printer)
+    {
+        var file = Path.Combine(Data, "printers", Safe(printer) + ".devmode");
+        if (File.Exists(file)) return File.ReadAllBytes(file);
+        var devmode = new byte[220];
+        Encoding.Unicode.GetBytes(printer.Length > 31 ? printer[..31] : printer).CopyTo(devmode, 0);
+        void Short(int offset, int value) => BitConverter.GetBytes((short)value).CopyTo(devmode, offset);
+        Short(68, 220);
+        BitConverter.GetBytes(0x0001u | 0x0002u | 0x0400u | 0x0800u | 0x1000u | 0x2000u).CopyTo(devmode, 72);
+        Short(76, 1); Short(78, 9); Short(90, 600); Short(92, 2); Short(94, 1); Short(96, 600);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllBytes(file, devmode);
+        return devmode;
+    }
+
+    static JsonObject Handle(JsonObject request)
+    {
+        var action = (string?)request["action"];
+        if (action == "list_printers")
+            return new JsonObject { ["ok"] = true, ["printers"] = new JsonArray(Printers().Select(item => (JsonNode?)JsonValue.Create((string?)item!["name"])).ToArray()) };
+        var printer = (string?)request["printer"] ?? "";
+        if (Find(printer) is not { } found) return new JsonObject { ["ok"] = false, ["code"] = "CANCEL_FAILED", ["message"] = "Impressora não encontrada: " + printer };
+        var spool = Path.Combine(Data, "spool", Safe(printer));
+        switch (action)
+        {
+            case "get_devmode":
+                return new JsonObject { ["ok"] = true, ["devmode"] = Convert.ToBase64String(Devmode(printer)), ["resolutions"] = found["resolutions"]!.DeepClone() };
+            case "print":
+            {
+                var file = (string?)request["path"] ?? "";
+                if (!File.Exists(file)) return new JsonObject { ["ok"] = false, ["message"] = "Arquivo não encontrado." };
+                Directory.CreateDirectory(spool);
+                var id = Directory.GetFiles(spool, "*.json").Select(name => int.Parse(Path.GetFileNameWithoutExtension(name))).DefaultIfEmpty(0).Max() + 1;
+                File.Copy(file, Path.Combine(spool, id + Path.GetExtension(file)));
+                var job = new JsonObject { ["id"] = id, ["document"] = Path.GetFileName(file), ["copies"] = request["copies"]?.DeepClone(), ["devmode"] = (string?)request["devmode"], ["state"] = "queued" };
+                File.WriteAllText(Path.Combine(spool, id + ".json"), job.ToJsonString());
+                return new JsonObject { ["ok"] = true, ["spoolerJobId"] = id, ["devmode"] = (string?)request["devmode"] };
+            }
+            case "job_status":
+            {
+                var file = Path.Combine(spool, (int?)request["spoolerJobId"] + ".json");
+                return File.Exists(file)
+                    ? new JsonObject { ["ok"] = true, ["found"] = true, ["state"] = (string?)JsonNode.Parse(File.ReadAllText(file))!["state"] }
+                    : new JsonObject { ["ok"] = true, ["found"] = false, ["state"] = "not-found" };
+            }
+            case "cancel_print_job":
+            {
+                var file = Path.Combine(spool, (int?)request["spoolerJobId"] + ".json");
+                if (!File.Exists(file)) return new JsonObject { ["ok"] = true, ["cancelled"] = false, ["found"] = false, ["state"] = "not-found" };
+                foreach (var part in Directory.GetFiles(spool, (int?)request["spoolerJobId"] + ".*")) File.Delete(part);
+                return new JsonObject { ["ok"] = true, ["cancelled"] = true, ["found"] = true, ["state"] = "deleted" };
+            }
+        }
+        return new JsonObject { ["ok"] = false, ["code"] = "BAD_ARGS", ["message"] = "Ação desconhecida do motor." };
+    }
+}
