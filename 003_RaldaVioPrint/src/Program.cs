@@ -28,7 +28,7 @@ internal static class Program
 			return ExitBadArguments;
 		}
 
-		if (arguments.Command != AppCommand.None) return AppCommands.Execute(arguments);
+		if (arguments.Command != AppCommand.Run) return AppCommands.Execute(arguments);
 
 		ApplicationConfiguration.Initialize();
 		var mutexName = SingleInstance.DefaultName;
