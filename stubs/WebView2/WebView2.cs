@@ -3,8 +3,10 @@
  * Edge runtime on Linux. Creation always succeeds. Navigate asks WebResourceRequested for the page and
  * for each script and style it names. The page's side is played by the file that
  * RALDAVIO_WEBVIEW_SCRIPT names: one JSON web message a line, delivered in order on the UI thread once
- * the page is served, RALDAVIO_WEBVIEW_STEP_MS (default 300) apart. Every PostWebMessageAsJson is
- * written to standard output, one line each. Nothing is rendered.
+ * the page is served, RALDAVIO_WEBVIEW_STEP_MS (default 300) apart. A quoted "{{name}}" in a line is
+ * replaced by the last value of "name" that the app posted, as the page reads its jobId or ref from
+ * what it was given. Every PostWebMessageAsJson is written to standard output, one line each.
+ * Nothing is rendered.
  */
 using System.Drawing;
 using System.Text.RegularExpressions;
@@ -114,6 +116,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2(Control owner, CoreWebView2Environment environment)
     {
         private readonly List<string> filters = [];
+        private readonly Dictionary<string, string> posted = [];
 
         public CoreWebView2Environment Environment { get; } = environment;
         public CoreWebView2Settings Settings { get; } = new();
@@ -130,6 +133,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsJson(string json)
         {
+            foreach (Match match in Regex.Matches(json, "\"(\\w+)\":(\"[^\"]*\"|-?\\d+)"))
+                posted[match.Groups[1].Value] = match.Groups[2].Value;
             Console.Out.WriteLine(json);
             Console.Out.Flush();
         }
@@ -165,7 +170,8 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     await Task.Delay(step);
                     if (owner.IsDisposed) return;
-                    try { owner.BeginInvoke(new Action(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(uri, line)))); }
+                    try { owner.BeginInvoke(new Action(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(uri,
+                        Regex.Replace(line, "\"\\{\\{(\\w+)\\}\\}\"", match => posted.TryGetValue(match.Groups[1].Value, out var value) ? value : "null"))))); }
                     catch (InvalidOperationException) { return; }
                 }
             });
