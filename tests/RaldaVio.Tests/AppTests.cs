@@ -66,11 +66,14 @@ public class AppTests
 		var status = Mono(AppExe, "--status").Text();
 		Assert.That(status, Does.Contain("Menu .pdf: ok"));
 		Assert.That(Mono(AppExe, "--status --quiet").Text(), Is.Empty);
-		Pdf("purge.pdf");
-		Directory.CreateDirectory(JobsRoot);
+		var kept = Pdf("kept.pdf");
+		var unsafeRoot = Mono(AppExe, "--uninstall --purge", null, ("RALDAVIO_PRINT_JOBS_ROOT", Path.Combine(Root, "docs")));
+		Assert.That(unsafeRoot.Wait(), Is.EqualTo(1), "only a PrintBridge/jobs folder is purged");
+		Assert.That(File.Exists(kept), Is.True);
+		Directory.CreateDirectory(Path.Combine(JobsRoot, "old"));
 		var uninstall = Mono(AppExe, "--uninstall --purge");
 		Assert.That(uninstall.Wait(), Is.EqualTo(0), uninstall.Text());
-		Assert.That(uninstall.Text(), Does.Contain("Trabalhos apagados"));
+		Assert.That(Directory.Exists(Path.Combine(JobsRoot, "old")), Is.False);
 		Assert.That(Mono(AppExe, "--status").Text(), Does.Contain("Menu .pdf: NAO REGISTRADO"));
 	}
 
