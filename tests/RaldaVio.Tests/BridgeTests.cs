@@ -16,6 +16,9 @@ public class BridgeTests
 
 	static string Code(JsonElement reply) => reply.TryGetProperty("code", out var code) ? code.GetString()! : reply.GetProperty("error").GetString()!;
 
+	/// <summary>The name the engine stand-in files a printer's DEVMODE and spooler jobs under.</summary>
+	static string EngineName(string printer) => Convert.ToBase64String(Encoding.UTF8.GetBytes(printer.ToLowerInvariant())).Replace('/', '_');
+
 	static string Stage(string path)
 	{
 		var reply = Bridge(new { action = "stage_document", path });
@@ -93,7 +96,7 @@ public class BridgeTests
 		var jobId = Stage(Pdf("print.pdf"));
 		var reply = Bridge(new { action = "print_job", jobId, printerName = Laser, quality = "draft", copies = 2, marginMm = 5, color = "monochrome", duplex = "long" });
 		Assert.That(reply.GetProperty("ok").GetBoolean(), Is.True, reply.ToString());
-		var spooled = Path.Combine(EngineData, "spool", Convert.ToBase64String(Encoding.UTF8.GetBytes(Laser.ToLowerInvariant())).Replace('/', '_'), reply.GetProperty("spoolerJobId") + ".json");
+		var spooled = Path.Combine(EngineData, "spool", EngineName(Laser), reply.GetProperty("spoolerJobId") + ".json");
 		using var job = JsonDocument.Parse(File.ReadAllText(spooled));
 		Assert.That(job.RootElement.GetProperty("copies").GetInt32(), Is.EqualTo(2));
 		var devmode = Convert.FromBase64String(job.RootElement.GetProperty("devmode").GetString()!);
@@ -123,7 +126,7 @@ public class BridgeTests
 		const string Thermal = "POS-80 Termica";
 		var jobId = Stage(Pdf("drift.pdf"));
 		Assert.That(Bridge(new { action = "print_job", jobId, printerName = Thermal, quality = "normal" }).GetProperty("ok").GetBoolean(), Is.True);
-		var file = Path.Combine(EngineData, "printers", Convert.ToBase64String(Encoding.UTF8.GetBytes(Thermal.ToLowerInvariant())).Replace('/', '_') + ".devmode");
+		var file = Path.Combine(EngineData, "printers", EngineName(Thermal) + ".devmode");
 		var devmode = File.ReadAllBytes(file);
 		devmode[76] = 2; // the driver now defaults to landscape
 		File.WriteAllBytes(file, devmode);
