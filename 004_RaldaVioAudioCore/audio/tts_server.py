@@ -8,6 +8,7 @@ espeak-ng, which writes a WAV file per job under --data-dir/jobs.
 """
 import argparse
 import base64
+import functools
 import json
 import os
 import secrets
@@ -65,13 +66,14 @@ def current_quality(data_dir):
         return DEFAULT_QUALITY
 
 
+@functools.lru_cache(maxsize=None)
 def list_voices():
     voices = {}
     for line in espeak("--voices").stdout.splitlines()[1:]:
         parts = line.split()
         if len(parts) >= 5:
             voices.setdefault(parts[1], {"id": parts[1], "name": parts[3].replace("_", " "), "gender": parts[2].split("/")[-1]})
-    return list(voices.values())
+    return tuple(voices.values())
 
 
 def run_job(job, text, voice, max_seconds):
@@ -162,7 +164,7 @@ def handle(request, data_dir):
         return {"ok": True, "state": "ready", "engine": "espeak-ng", "version": version,
                 "quality": current_quality(data_dir), "qualities": list(QUALITIES)}
     if action == "tts_list_voices":
-        return {"ok": True, "voices": list_voices()}
+        return {"ok": True, "voices": list(list_voices())}
     if action == "tts_speak":
         return speak(request, data_dir)
     if action == "tts_result":
