@@ -5,7 +5,9 @@
  * RALDAVIO_WEBVIEW_SCRIPT names: one JSON web message a line, delivered in order on the UI thread once
  * the page is served, RALDAVIO_WEBVIEW_STEP_MS (default 300) apart. A quoted "{{name}}" in a line is
  * replaced by the last value of "name" that the app posted, as the page reads its jobId or ref from
- * what it was given. Every PostWebMessageAsJson is written to standard output, one line each.
+ * what it was given. Files dropped on the window follow the message on its line, tab-separated paths,
+ * and reach the app as CoreWebView2File objects in AdditionalObjects, as WebView2 hands them on.
+ * Every PostWebMessageAsJson is written to standard output, one line each.
  * Nothing is rendered.
  */
 using System.Drawing;
@@ -106,11 +108,11 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2PermissionState State { get; set; }
     }
 
-    public class CoreWebView2WebMessageReceivedEventArgs(string source, string json) : EventArgs
+    public class CoreWebView2WebMessageReceivedEventArgs(string source, string json, IReadOnlyList<object> additionalObjects) : EventArgs
     {
         public string Source { get; } = source;
         public string WebMessageAsJson { get; } = json;
-        public IReadOnlyList<object> AdditionalObjects { get; } = [];
+        public IReadOnlyList<object> AdditionalObjects { get; } = additionalObjects;
     }
 
     public class CoreWebView2(Control owner, CoreWebView2Environment environment)
@@ -170,8 +172,10 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     await Task.Delay(step);
                     if (owner.IsDisposed) return;
+                    var parts = line.Split('\t');
+                    var files = parts.Skip(1).Select(path => (object)new CoreWebView2File(path)).ToArray();
                     try { owner.BeginInvoke(new Action(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(uri,
-                        Regex.Replace(line, "\"\\{\\{(\\w+)\\}\\}\"", match => posted.TryGetValue(match.Groups[1].Value, out var value) ? value : "null"))))); }
+                        Regex.Replace(parts[0], "\"\\{\\{(\\w+)\\}\\}\"", match => posted.TryGetValue(match.Groups[1].Value, out var value) ? value : "null"), files)))); }
                     catch (InvalidOperationException) { return; }
                 }
             });

@@ -60,6 +60,19 @@ public class AppTests
 	}
 
 	[Test]
+	public void DroppedFilesAreStagedAndADropWithoutFilesPostsNothing()
+	{
+		const string Drop = """{"kind":"app","op":"dropFiles"}""";
+		var posted = Posted(App([Ready, Drop, Drop + "\t" + Pdf("dropped.pdf") + "\t" + Office("dropped.docx", "Texto"), Close], 2000));
+		var documents = posted.Where(message => message.GetProperty("event").GetString() == "documents").ToList();
+		Assert.That(documents, Has.Count.EqualTo(1));
+		var items = documents[0].GetProperty("items").EnumerateArray().ToList();
+		Assert.That(items.Select(item => item.GetProperty("fileName").GetString()), Is.EqualTo(new[] { "dropped.pdf", "dropped.docx" }));
+		Assert.That(items[0].TryGetProperty("jobId", out _), Is.True, items[0].ToString());
+		Assert.That(items[1].GetProperty("office").GetBoolean(), Is.True);
+	}
+
+	[Test]
 	public void ShellCommandsInstallReportAndUninstall()
 	{
 		Assert.That(Mono(AppExe, "--install").Text(), Does.Contain("Menu do Explorer registrado"));
