@@ -287,7 +287,11 @@ public static class PrintActions
         var change = new DriverChange(paperId!, Number(message, "widthMm"), Number(message, "heightMm"), Text(message, "orientation") ?? "", quality,
             native, Text(message, "color"), Text(message, "duplex"), (short?)Number(message, "tray"), (uint?)Number(message, "mediaType"));
         var devmode = DriverSettings.Patch(drift.Devmode!, change);
-        var reply = RunEngine(new { action = "print", printer, path, devmode = Convert.ToBase64String(devmode), copies = (int)(Number(message, "copies") ?? 1) }, EngineTimeoutMs);
+        var thermal = PrintExecutors.IsThermalPos(printer);
+        var marginsMm = new { uniform = margins.Uniform, sides = margins.Sides };
+        var compensation = borderless is { } b ? new { bleedMm = b.BleedMm, driverExpansionPercent = b.DriverExpansionPercent } : null;
+        var reply = RunEngine(new { action = "print", printer, path, devmode = Convert.ToBase64String(devmode), copies = (int)(Number(message, "copies") ?? 1),
+            margins = marginsMm, borderless = compensation, binding, thermal }, EngineTimeoutMs);
         if (!reply.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True)
             return Error("print_failed", Text(reply, "message") ?? "A impressão falhou.");
         var applied = DriverSettings.Read(Convert.FromBase64String(Text(reply, "devmode") ?? "")) ?? DriverSettings.Read(devmode)!;
@@ -298,9 +302,9 @@ public static class PrintActions
             jobId = Text(message, "jobId"),
             printer,
             spoolerJobId = reply.GetProperty("spoolerJobId").GetInt32(),
-            thermal = PrintExecutors.IsThermalPos(printer),
-            margins = new { uniform = margins.Uniform, sides = margins.Sides },
-            borderless = borderless is { } b ? new { bleedMm = b.BleedMm, driverExpansionPercent = b.DriverExpansionPercent } : null,
+            thermal,
+            margins = marginsMm,
+            borderless = compensation,
             binding,
             driver = DriverSettings.ToPayload(applied, offered, divergences),
             notKept = DriverSettings.NotKept(applied, change, offered),

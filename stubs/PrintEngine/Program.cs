@@ -4,7 +4,8 @@
  * PrintActions.RunEngine expects, and keeps everything in files under RALDAVIO_PRINT_ENGINE_DATA
  * (default: engine-data beside it): printers.json (name, resolutions), printers/NAME.devmode (the
  * driver's DEVMODEW bytes, a plain A4 one made on first use) and spool/NAME/ID.json (a printed job
- * with its file copy). Nothing is sent to a device.
+ * with its copies, devmode, margins, borderless compensation, booklet binding and thermal flag, beside
+ * its file copy). Nothing is sent to a device.
  */
 using System.Text;
 using System.Text.Json;
@@ -74,7 +75,8 @@ static class Program
                 Directory.CreateDirectory(spool);
                 var id = Directory.GetFiles(spool, "*.json").Select(name => int.Parse(Path.GetFileNameWithoutExtension(name))).DefaultIfEmpty(0).Max() + 1;
                 File.Copy(file, Path.Combine(spool, id + Path.GetExtension(file)));
-                var job = new JsonObject { ["id"] = id, ["document"] = Path.GetFileName(file), ["copies"] = request["copies"]?.DeepClone(), ["devmode"] = (string?)request["devmode"], ["state"] = "queued" };
+                var job = new JsonObject { ["id"] = id, ["document"] = Path.GetFileName(file), ["devmode"] = (string?)request["devmode"], ["state"] = "queued" };
+                foreach (var option in new[] { "copies", "margins", "borderless", "binding", "thermal" }) job[option] = request[option]?.DeepClone();
                 File.WriteAllText(Path.Combine(spool, id + ".json"), job.ToJsonString());
                 return new JsonObject { ["ok"] = true, ["spoolerJobId"] = id, ["devmode"] = (string?)request["devmode"] };
             }

@@ -102,7 +102,7 @@ public class BridgeTests
 		var devmode = Convert.FromBase64String(job.RootElement.GetProperty("devmode").GetString()!);
 		Assert.That(BitConverter.ToInt16(devmode, 92), Is.EqualTo(1), "dmColor mono");
 		Assert.That(BitConverter.ToInt16(devmode, 94), Is.EqualTo(2), "dmDuplex long edge");
-		Assert.That(reply.GetProperty("margins").GetProperty("uniform").GetDouble(), Is.EqualTo(5));
+		Assert.That(job.RootElement.GetProperty("margins").GetProperty("uniform").GetDouble(), Is.EqualTo(5), "the margin reaches the engine");
 		Assert.That(Bridge(new { action = "print_job_status", printerName = Laser, spoolerJobId = reply.GetProperty("spoolerJobId").GetInt32() }).GetProperty("found").GetBoolean(), Is.True);
 	}
 
