@@ -2,10 +2,11 @@
  * STAND-IN for the Windows print engine, the printer drivers and the spooler, which cannot run here.
  * It answers one JSON request on standard input with one JSON reply on standard output, as
  * PrintActions.RunEngine expects, and keeps everything in files under RALDAVIO_PRINT_ENGINE_DATA
- * (default: engine-data beside it): printers.json (name, resolutions), printers/NAME.devmode (the
- * driver's DEVMODEW bytes, a plain A4 one made on first use) and spool/NAME/ID.json (a printed job
- * with its copies, devmode, margins, borderless compensation, booklet binding and thermal flag, beside
- * its file copy). Nothing is sent to a device.
+ * (default: engine-data beside it): printers.json (name, resolutions, thermal), printers/NAME.devmode
+ * (the driver's DEVMODEW bytes, a plain A4 one made on first use), printers/NAME.xml (the driver's
+ * PrintCapabilities, made on first use and copied to the file "out" names for the Print Ticket
+ * stand-in) and spool/NAME/ID.json (a printed job with its copies, devmode, margins, borderless
+ * compensation, booklet binding and thermal flag, beside its file copy). Nothing is sent to a device.
  */
 using System.Text;
 using System.Text.Json;
@@ -32,7 +33,7 @@ static class Program
         if (!File.Exists(file))
         {
             Directory.CreateDirectory(Data);
-            File.WriteAllText(file, """[{"name":"RaldaVio Laser","resolutions":[[300,300],[600,600],[1200,1200]]},{"name":"POS-80 Termica","resolutions":[[203,203]]}]""");
+            File.WriteAllText(file, """[{"name":"RaldaVio Laser","resolutions":[[300,300],[600,600],[1200,1200]]},{"name":"POS-80 Termica","resolutions":[[203,203]],"thermal":true}]""");
         }
         return JsonNode.Parse(File.ReadAllText(file))!.AsArray();
     }
@@ -56,6 +57,33 @@ static class Program
         return devmode;
     }
 
+    /// <summary>
+    /// The driver's PrintCapabilities document, a plain one written on first use: trays, qualities,
+    /// two-sided printing and media; a thermal printer has one roll, prints one side, and names its
+    /// duplex feature DocumentDuplex. Options without a display name are named by their key.
+    /// </summary>
+    static string Capabilities(string printer, bool thermal)
+    {
+        var file = Path.Combine(Data, "printers", Safe(printer) + ".xml");
+        if (File.Exists(file)) return file;
+        static string Option(string key, string? name = null) => $"<psf:Option name=\"psk:{key}\">" +
+            (name is null ? "" : $"<psf:Property name=\"psk:DisplayName\"><psf:Value xsi:type=\"xsd:string\">{name}</psf:Value></psf:Property>") + "</psf:Option>";
+        static string Feature(string name, params string[] options) => $"<psf:Feature name=\"psk:{name}\">{string.Concat(options)}</psf:Feature>";
+        var features = thermal
+            ? Feature("PageInputBin", Option("Roll", "Bobina")) + Feature("PageOutputQuality", Option("Normal", "Normal"))
+                + Feature("DocumentDuplex", Option("OneSided")) + Feature("PageMediaType", Option("Continuous"))
+            : Feature("JobInputBin", Option("AutoSelect", "Seleção automática")) + Feature("PageInputBin", Option("Tray1", "Bandeja 1"), Option("Manual", "Alimentação manual"))
+                + Feature("PageOutputQuality", Option("Draft", "Rascunho"), Option("Normal", "Padrão"), Option("High"))
+                + Feature("JobDuplexAllDocumentsContiguously", Option("OneSided"), Option("TwoSidedLongEdge"), Option("TwoSidedShortEdge"))
+                + Feature("PageMediaType", Option("Plain", "Papel comum"), Option("Photographic", "Papel fotográfico"));
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"UTF-8\"?><psf:PrintCapabilities version=\"1\" " +
+            "xmlns:psf=\"http://schemas.microsoft.com/windows/2003/08/printing/printschemaframework\" " +
+            "xmlns:psk=\"http://schemas.microsoft.com/windows/2003/08/printing/printschemakeywords\" " +
+            "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" + features + "</psf:PrintCapabilities>");
+        return file;
+    }
+
     static JsonObject Handle(JsonObject request)
     {
         var action = (string?)request["action"];
@@ -68,6 +96,9 @@ static class Program
         {
             case "get_devmode":
                 return new JsonObject { ["ok"] = true, ["devmode"] = Convert.ToBase64String(Devmode(printer)), ["resolutions"] = found["resolutions"]!.DeepClone() };
+            case "get_capabilities":
+                File.Copy(Capabilities(printer, (bool?)found["thermal"] == true), (string?)request["out"] ?? "", true);
+                return new JsonObject { ["ok"] = true };
             case "print":
             {
                 var file = (string?)request["path"] ?? "";

@@ -150,11 +150,20 @@ public class BridgeTests
 	}
 
 	[Test]
-	public void CapabilitiesAreUnavailableWithoutThePrintTicketService()
+	public void CapabilitiesComeFromTheDriversPrintTicket()
 	{
-		var reply = Bridge(new { action = "get_printer_capabilities", printerName = Laser });
-		Assert.That(reply.GetProperty("available").GetBoolean(), Is.False);
-		Assert.That(reply.GetProperty("reason").GetString(), Is.Not.Empty);
+		var laser = Bridge(new { action = "get_printer_capabilities", printerName = Laser });
+		Assert.That(laser.GetProperty("available").GetBoolean(), Is.True, laser.ToString());
+		Assert.That(laser.GetProperty("inputBins").EnumerateArray().Select(bin => bin.GetProperty("scope").GetString()), Is.EqualTo(new[] { "page", "page", "job" }));
+		Assert.That(laser.GetProperty("quality").EnumerateArray().Select(item => item.GetProperty("tier").GetString()), Is.EqualTo(new[] { "draft", "normal", "high" }));
+		Assert.That(laser.GetProperty("duplex").GetProperty("longEdge").GetBoolean(), Is.True);
+		Assert.That(laser.GetProperty("mediaTypes").GetArrayLength(), Is.EqualTo(2));
+		var thermal = Bridge(new { action = "get_printer_capabilities", printerName = "POS-80 Termica" });
+		Assert.That(thermal.GetProperty("inputBins").GetArrayLength(), Is.EqualTo(1), thermal.ToString());
+		Assert.That(thermal.GetProperty("duplex").GetProperty("automatic").GetBoolean(), Is.False, "one-sided, from DocumentDuplex");
+		var unknown = Bridge(new { action = "get_printer_capabilities", printerName = "Nenhuma" });
+		Assert.That(unknown.GetProperty("available").GetBoolean(), Is.False);
+		Assert.That(unknown.GetProperty("reason").GetString(), Is.EqualTo("empty"));
 	}
 
 	[Test]
