@@ -78,6 +78,28 @@ static int RunEngine(const char *request)
     return 0;
 }
 
+/* What the engine wrote into the file, as an open provider; an empty file is an unknown printer. */
+static int32_t ReadDocument(const char *file, Provider **provider)
+{
+    struct stat info;
+    if (stat(file, &info) != 0 || info.st_size <= 0) return E_PRINTER_NOT_FOUND;
+    FILE *stream = fopen(file, "rb");
+    Provider *opened = malloc(sizeof *opened);
+    char *xml = malloc((size_t)info.st_size);
+    if (stream && opened && xml && fread(xml, 1, (size_t)info.st_size, stream) == (size_t)info.st_size)
+    {
+        fclose(stream);
+        opened->xml = xml;
+        opened->size = (size_t)info.st_size;
+        *provider = opened;
+        return S_OK;
+    }
+    if (stream) fclose(stream);
+    free(opened);
+    free(xml);
+    return E_PRINTER_NOT_FOUND;
+}
+
 int32_t PTOpenProvider(const uint16_t *printer, uint32_t version, Provider **provider)
 {
     *provider = NULL;
@@ -93,39 +115,22 @@ int32_t PTOpenProvider(const uint16_t *printer, uint32_t version, Provider **pro
     size_t units = 0;
     while (printer[units]) units++;
     char *request = malloc(units * 6 + strlen(file) * 2 + 80);
-    char *end = request ? request + sprintf(request, "{\"action\":\"get_capabilities\",\"printer\":\"") : NULL;
-    int32_t result = E_PRINTER_NOT_FOUND;
-    if (request)
+    if (!request)
     {
-        for (size_t i = 0; i < units; i++) end += sprintf(end, "\\u%04x", printer[i]);
-        end += sprintf(end, "\",\"out\":\"");
-        for (const char *c = file; *c; c++)
-        {
-            if (*c == '"' || *c == '\\') *end++ = '\\';
-            *end++ = *c;
-        }
-        strcpy(end, "\"}");
+        unlink(file);
+        return E_PRINTER_NOT_FOUND;
     }
-    struct stat info;
-    FILE *stream;
-    if (request && RunEngine(request) == 0 && stat(file, &info) == 0 && info.st_size > 0 && (stream = fopen(file, "rb")))
+    char *end = request + sprintf(request, "{\"action\":\"get_capabilities\",\"printer\":\"");
+    for (size_t i = 0; i < units; i++) end += sprintf(end, "\\u%04x", printer[i]);
+    end += sprintf(end, "\",\"out\":\"");
+    for (const char *c = file; *c; c++)
     {
-        Provider *opened = malloc(sizeof *opened);
-        char *xml = malloc((size_t)info.st_size);
-        if (opened && xml && fread(xml, 1, (size_t)info.st_size, stream) == (size_t)info.st_size)
-        {
-            opened->xml = xml;
-            opened->size = (size_t)info.st_size;
-            *provider = opened;
-            result = S_OK;
-        }
-        else
-        {
-            free(opened);
-            free(xml);
-        }
-        fclose(stream);
+        if (*c == '"' || *c == '\\') *end++ = '\\';
+        *end++ = *c;
     }
+    strcpy(end, "\"}");
+
+    int32_t result = RunEngine(request) == 0 ? ReadDocument(file, provider) : E_PRINTER_NOT_FOUND;
     free(request);
     unlink(file);
     return result;
