@@ -445,7 +445,7 @@ internal sealed class MainForm : Form
 
 		// A missing or unrecognized code falls to the generic reason. Example: file_not_found for
 		// C:\x\a.pdf becomes "a.pdf: arquivo não encontrado.".
-		var code = document.TryGetProperty("error", out var errorProperty) ? errorProperty.GetString() : "";
+		var code = document.TryGetProperty("code", out var codeProperty) ? codeProperty.GetString() : "";
 		// Sem caminho completo na tela: nome do arquivo e motivo curto.
 		var name = System.IO.Path.GetFileName(path);
 		if (string.IsNullOrWhiteSpace(name)) name = "Arquivo";

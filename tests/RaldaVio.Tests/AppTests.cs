@@ -63,13 +63,14 @@ public class AppTests
 	public void DroppedFilesAreStagedAndADropWithoutFilesPostsNothing()
 	{
 		const string Drop = """{"kind":"app","op":"dropFiles"}""";
-		var posted = Posted(App([Ready, Drop, Drop + "\t" + Pdf("dropped.pdf") + "\t" + Office("dropped.docx", "Texto"), Close], 2000));
+		var posted = Posted(App([Ready, Drop, Drop + "\t" + Pdf("dropped.pdf") + "\t" + Office("dropped.docx", "Texto") + "\t" + Document("drop.csv", "a;b"), Close], 2000));
 		var documents = posted.Where(message => message.GetProperty("event").GetString() == "documents").ToList();
 		Assert.That(documents, Has.Count.EqualTo(1));
 		var items = documents[0].GetProperty("items").EnumerateArray().ToList();
-		Assert.That(items.Select(item => item.GetProperty("fileName").GetString()), Is.EqualTo(new[] { "dropped.pdf", "dropped.docx" }));
+		Assert.That(items.Take(2).Select(item => item.GetProperty("fileName").GetString()), Is.EqualTo(new[] { "dropped.pdf", "dropped.docx" }));
 		Assert.That(items[0].TryGetProperty("jobId", out _), Is.True, items[0].ToString());
 		Assert.That(items[1].GetProperty("office").GetBoolean(), Is.True);
+		Assert.That(items[2].GetProperty("message").GetString(), Does.StartWith("drop.csv: formato não aceito"));
 	}
 
 	[Test]
