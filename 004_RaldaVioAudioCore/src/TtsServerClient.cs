@@ -288,10 +288,14 @@ namespace RaldaVio.AudioCore
                 startInfo.Environment["RALDAVIO_TTS_IDLE_SECONDS"] =
                     options.IdleSeconds.ToString(CultureInfo.InvariantCulture);
 
-                // Disposing the Process object only releases its handle. The engine keeps running
-                // after this method returns.
-                using var process = Process.Start(startInfo)
-                                     ?? throw new TtsUnavailableException("Não foi possível iniciar o servidor de voz.");
+                // The Process object is not disposed, since that would close the engine's output
+                // pipes; both are read and dropped for as long as this process runs, so engine log
+                // output neither fills them before it is ready nor fails after this method returns.
+                // The engine keeps running after this method returns.
+                var process = Process.Start(startInfo)
+                              ?? throw new TtsUnavailableException("Não foi possível iniciar o servidor de voz.");
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 var deadline = Environment.TickCount + options.StartupTimeoutMs;
                 while (Environment.TickCount < deadline)
                 {

@@ -253,6 +253,10 @@ public class BridgeTests
 		var status = Bridge(new { action = "tts_status" });
 		Assert.That(status.GetProperty("state").GetString(), Is.EqualTo("ready"), status.ToString());
 		Assert.That(Bridge(new { action = "tts_list_voices" }).GetProperty("voices").GetArrayLength(), Is.GreaterThan(0));
+		// an engine that logs while loading (Python's verbose imports, more than a pipe holds) still gets ready
+		var loud = Directory.CreateDirectory(Path.Combine(Root, "loud-audio")).FullName;
+		Start("ln", $"-s \"{Path.Combine(AudioDir, "venv")}\" \"{Path.Combine(loud, "venv")}\"").Wait();
+		Assert.That(Bridge(new { action = "tts_status" }, ("RALDAVIO_AUDIO_DIR", loud), ("PYTHONVERBOSE", "2")).GetProperty("state").GetString(), Is.EqualTo("ready"));
 		var jobId = Bridge(new { action = "tts_speak", text = "Documento pronto para imprimir." }).GetProperty("jobId").GetString();
 		JsonElement result;
 		var deadline = DateTime.UtcNow.AddSeconds(60);
