@@ -45,9 +45,10 @@ public static class CompletedFolder
     /// <summary>Nome unico na pasta: drawing.pdf, drawing_01.pdf, drawing_02.pdf…</summary>
     public static string UniquePath(string folder, string fileName)
     {
-        // Directories count as taken too, so a file is never moved onto a folder path.
+        // Directories count as taken too, so a file is never moved onto a folder path, and so does
+        // a name whose sidecar exists (drawing.png's drawing.minirip.json takes drawing.pdf too).
         var candidate = Path.Combine(folder, fileName);
-        if (!File.Exists(candidate) && !Directory.Exists(candidate)) return candidate;
+        if (!File.Exists(candidate) && !Directory.Exists(candidate) && !File.Exists(SidecarPath(candidate))) return candidate;
         var stem = Path.GetFileNameWithoutExtension(fileName);
         var ext = Path.GetExtension(fileName);
         // Suffixes are two-digit and zero-padded from _01: if drawing.pdf and drawing_01.pdf
@@ -56,7 +57,7 @@ public static class CompletedFolder
         for (var counter = 1; ; counter++)
         {
             candidate = Path.Combine(folder, $"{stem}_{counter:00}{ext}");
-            if (!File.Exists(candidate) && !Directory.Exists(candidate)) return candidate;
+            if (!File.Exists(candidate) && !Directory.Exists(candidate) && !File.Exists(SidecarPath(candidate))) return candidate;
         }
     }
 

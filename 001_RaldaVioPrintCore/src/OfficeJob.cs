@@ -23,7 +23,8 @@ public static class NativeMessaging
         if (length <= 0 || length > MaxNativeMessageBytes) throw new InvalidDataException("Mensagem inválida.");
         var body = ReadExactly(input, length) ?? throw new EndOfStreamException();
         // Clone detaches the returned element from the parsed document.
-        return JsonDocument.Parse(body).RootElement.Clone();
+        using var document = JsonDocument.Parse(body);
+        return document.RootElement.Clone();
     }
     static byte[]? ReadExactly(Stream input, int length)
     {
