@@ -51,6 +51,8 @@ internal sealed class MainForm : Form
 	/// Set by the page's "ready" message and never reset here.
 	/// </summary>
 	private bool pageReady;
+	/// <summary>The last batch being staged; only read and written on the UI thread.</summary>
+	private Task staging = Task.CompletedTask;
 
 	// Referencias de conversao emitidas pela SAIDA do preparo. O agente so
 	// converte um OpenXml ja preparado se o pedido trouxer a referencia que ele
@@ -383,10 +385,11 @@ internal sealed class MainForm : Form
 	}
 
 	// Caminho sai da thread da interface: staging le o arquivo inteiro.
-	// So o envio final volta pra ela.
+	// So o envio final volta pra ela. Cada lote espera o anterior, entao os
+	// envios chegam a pagina na ordem em que os lotes vieram.
 	private void StageAndSend(string[] paths)
 	{
-		_ = Task.Run(() =>
+		staging = staging.ContinueWith(_ =>
 		{
 			var documents = new List<object>();
 			// Items keep the input order. Example: [a.pdf, b.docx] yields a staged entry for
@@ -407,7 +410,7 @@ internal sealed class MainForm : Form
 			}
 			AppLog.Trace($"enviando {documents.Count} itens a pagina");
 			Post(new { @event = "documents", items = documents });
-		});
+		}, TaskScheduler.Default);
 	}
 
 	// Office nao vira PDF aqui: a referencia local e o que o aplicativo web

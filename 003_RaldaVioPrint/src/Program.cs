@@ -52,14 +52,15 @@ internal static class Program
 			// Esta instancia estava fechando e perdeu o mutex antes de criar o
 			// pipe: aqui o pipe ja pode existir, entao tenta entregar de novo.
 			instance.Dispose();
-			// A launch with no files exits at once without contacting the owner.
-			if (arguments.Paths.Length == 0)
+			// A launch with no files exits once the owner answers on its pipe. An owner that is
+			// closing does not answer, and the next rounds wait to take over from it.
+			if (arguments.Paths.Length == 0 && SingleInstance.TrySend(mutexName, arguments.Paths, 5000))
 			{
 				// Abertura so para a tela: a instancia existente ja a mostra.
 				AppLog.Trace("entregou e saiu");
 				return ExitOk;
 			}
-			if (SingleInstance.TrySend(mutexName, arguments.Paths, 5000))
+			if (arguments.Paths.Length > 0 && SingleInstance.TrySend(mutexName, arguments.Paths, 5000))
 			{
 				AppLog.Trace("entregou e saiu");
 				return ExitOk;
