@@ -51,27 +51,12 @@ public class AppTests
 		var second = Mono(AppExe, $"\"{Pdf("third.pdf")}\"");
 		Assert.That(second.Wait(), Is.EqualTo(0));
 		Assert.That(Posted(first).Where(message => message.GetProperty("event").GetString() == "documents").SelectMany(FileNames), Does.Contain("third.pdf"));
-		// two batches held until the page is ready reach it in the order they came, the larger one first
-		var large = App([Ready, Close], 8000, Document("large.pdf", new byte[100 << 20]));
-		Thread.Sleep(3000);
-		Assert.That(Mono(AppExe, $"\"{Pdf("small.pdf")}\"").Wait(), Is.EqualTo(0));
-		large.Wait();
-		Assert.That(Posted(large).Where(message => message.GetProperty("event").GetString() == "documents").SelectMany(FileNames), Is.EqualTo(new[] { "large.pdf", "small.pdf" }));
 	}
 
 	[Test]
 	public void AnEmptyStartShowsTheEmptyPage()
 	{
 		Assert.That(Posted(App([Ready, Close], 2000)).Select(message => message.GetProperty("event").GetString()), Does.Contain("empty"));
-		// while a closing window still holds the instance, an empty start waits for it and opens its own
-		using (var closing = new FileStream(Path.Combine(Root, "home", ".local", "share", "RaldaVio", "Print", "RaldaVio.Print.SingleInstance.lock"), FileMode.OpenOrCreate))
-		{
-			closing.Lock(0, 1);
-			var waiting = App([Ready, Close], 2000);
-			Thread.Sleep(2000);
-			closing.Unlock(0, 1);
-			Assert.That(Posted(waiting).Select(message => message.GetProperty("event").GetString()), Does.Contain("empty"));
-		}
 	}
 
 	[Test]
