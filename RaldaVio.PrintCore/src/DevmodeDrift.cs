@@ -131,7 +131,7 @@ public static class DevmodeDrift
         var differences = new List<DevmodeDifference>();
         // Current driver values for every group the live buffer can read, whether or not they
         // differ from the saved ones.
-        var live_states = new List<DevmodeFieldState>();
+        var liveStates = new List<DevmodeFieldState>();
         var skipped = new List<string>();
 
         foreach ((string field, string label) in Groups)
@@ -142,7 +142,7 @@ public static class DevmodeDrift
             // unreadable ones are left out.
             if (liveGroup.State != GroupState.Unreadable)
             {
-                live_states.Add(new DevmodeFieldState(field, label, liveGroup.Display, liveGroup.Raw));
+                liveStates.Add(new DevmodeFieldState(field, label, liveGroup.Display, liveGroup.Raw));
             }
 
             // If either side cannot reach the field because it lies past dmSize, the group is
@@ -212,7 +212,7 @@ public static class DevmodeDrift
             privateDiffers,
             HashOf(savedParsed, compareIcc ? savedIccPath : null),
             HashOf(liveParsed, compareIcc ? liveIccPath : null),
-            live_states,
+            liveStates,
             skipped);
     }
 
@@ -434,13 +434,13 @@ public static class DevmodeDrift
                 // Example: quality -4 with resolution unset gives key "-4,-", display "alta" and
                 // Raw -4. Quality unset with resolution 600 gives key "-,600", display "600 dpi"
                 // and Raw null.
-                long? qy = yRes.State == GroupState.Value ? (long)yRes.Value : null;
+                long? qy = yRes.State == GroupState.Value ? yRes.Value : null;
                 return new Group(
                     GroupState.Value,
                     (quality.State == GroupState.Value ? quality.Value.ToString() : "-") + "," +
                     (qy?.ToString() ?? "-"),
                     QualityName(quality.State == GroupState.Value ? quality.Value : null, qy),
-                    quality.State == GroupState.Value ? (long)quality.Value : null);
+                    quality.State == GroupState.Value ? quality.Value : null);
             }
             case "paper":
             {
@@ -466,9 +466,9 @@ public static class DevmodeDrift
                     return new Group(GroupState.Unset, "-", UnsetText, null);
                 }
 
-                long? size = sizeCell.State == GroupState.Value ? (long)sizeCell.Value : null;
-                long? length = lengthCell.State == GroupState.Value ? (long)lengthCell.Value : null;
-                long? width = widthCell.State == GroupState.Value ? (long)widthCell.Value : null;
+                long? size = sizeCell.State == GroupState.Value ? sizeCell.Value : null;
+                long? length = lengthCell.State == GroupState.Value ? lengthCell.Value : null;
+                long? width = widthCell.State == GroupState.Value ? widthCell.Value : null;
                 // Key order is size, length, width, and a named form replaces the computed
                 // display. Example: size 256, length 2970, width 2100 gives key "256,2970,2100"
                 // and display "personalizado 210 x 297 mm".

@@ -88,8 +88,8 @@ public static class DriftGate
     {
         var seal = Path.Combine(directory, "devmode.hash");
         if (!File.Exists(seal)) return null;
-        var sealed_ = File.ReadAllText(seal, System.Text.Encoding.UTF8).Trim();
-        return sealed_.Length == 64 ? sealed_ : null;
+        var captured = File.ReadAllText(seal, System.Text.Encoding.UTF8).Trim();
+        return captured.Length == 64 ? captured : null;
     }
 
     // Compares the stored baseline with the live snapshot and decides whether
@@ -97,12 +97,12 @@ public static class DriftGate
     public static DriftGateOutcome Evaluate(byte[] saved, string directory, byte[]? live, string source, JsonElement message)
     {
         var request = ReadRequest(message);
-        var staticLive = ReadBaseline(directory, source);
+        var baseline = ReadBaseline(directory, source);
         // Without a baseline for this source there is nothing to compare, so the job prints with
         // the saved settings and no report.
-        if (staticLive is null) return new(false, null, saved, null, null);
+        if (baseline is null) return new(false, null, saved, null, null);
 
-        var result = DevmodeDrift.Compare(staticLive, live);
+        var result = DevmodeDrift.Compare(baseline, live);
         object? payload = DevmodeDrift.ToPayload(result);
         // An unreadable comparison or a snapshot with no differences never blocks, but the report
         // is still returned.

@@ -114,7 +114,7 @@ public static class PrintSchema
                 if (errorMessage != 0) PTReleaseMemory(errorMessage);
                 if (hr != 0) return null;
                 stream.Stat(out var stat, 1);
-                var size = (long)stat.cbSize;
+                var size = stat.cbSize;
                 // Empty output and anything above 12,000,000 bytes are treated as no result.
                 if (size <= 0 || size > 12_000_000) return null;
                 // Writing leaves the position past the data, so it is moved back before the single
