@@ -286,17 +286,16 @@ public static class DevmodeDrift
         // Limit is the smaller of the buffer length and dmSize. With dmSize 76, even dmOrientation
         // at 76 to 78 falls outside, so every group reads Unreadable.
         int limit = Math.Min(data.Length, size);
-        int privateStart = Math.Min(data.Length, size);
         // Private data starts at the same point as Limit and is clipped to the bytes actually
         // present. A buffer that ends at dmSize yields an empty array even when dmDriverExtra is
         // nonzero.
-        int privateLength = Math.Max(0, Math.Min(driverExtra, data.Length - privateStart));
+        int privateLength = Math.Max(0, Math.Min(driverExtra, data.Length - limit));
         return new Parsed
         {
             Data = data,
             Limit = limit,
             Fields = BitConverter.ToUInt32(data, OffFields),
-            PrivateData = data.AsSpan(privateStart, privateLength).ToArray()
+            PrivateData = data.AsSpan(limit, privateLength).ToArray()
         };
     }
 

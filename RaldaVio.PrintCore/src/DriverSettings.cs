@@ -125,7 +125,7 @@ public static class DriverSettings
 
         // dmMediaType is four bytes wide, so it needs more room than the 2-byte fields read by
         // Short.
-        var mediaHint = OffMediaType + 4 <= limit && (fields & DmMedia) != 0
+        var mediaType = OffMediaType + 4 <= limit && (fields & DmMedia) != 0
             ? BitConverter.ToUInt32(devmode, OffMediaType)
             : (uint?)null;
 
@@ -140,7 +140,7 @@ public static class DriverSettings
             Short(OffColor, DmColor),
             Short(OffDuplex, DmDuplex),
             Short(OffSource, DmSource),
-            mediaHint,
+            mediaType,
             Short(OffCopies, DmCopies),
             Short(OffScale, DmScale));
     }
